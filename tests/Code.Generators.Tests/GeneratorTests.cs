@@ -22,6 +22,8 @@ namespace Code.Generators.Tests
             "    [Config(Multiple = true)] public class EnemyConfig { }\n" +
             "}";
 
+        private const string Machine = "    [StateMachine(typeof(GameContext), typeof(GameState))] public partial class GameStateMachine { }\n}";
+
         private static string State(string name, string attribute, string context = "GameContext", string baseType = "") =>
             "    [State(" + attribute + ")] public partial class " + name + baseType + "\n" +
             "    {\n" +
@@ -33,8 +35,9 @@ namespace Code.Generators.Tests
 
         private static (GeneratorDriverRunResult Result, Compilation Output) Run(string source, bool withCaller = true)
         {
-            var callerFiles = withCaller ? new[] { "example/Caller.cs" }.Concat(Directory.GetFiles(Path.Combine(Root(), "stubs/UnityEngine"))) : Array.Empty<string>();
-            var trees = callerFiles.Select(static f => File.ReadAllText(Path.Combine(Root(), f)))
+            var root = Root();
+            var callerFiles = withCaller ? Directory.GetFiles(Path.Combine(root, "stubs/UnityEngine")).Append(Path.Combine(root, "example/Caller.cs")) : Array.Empty<string>();
+            var trees = callerFiles.Select(static f => File.ReadAllText(f))
                                    .Append(source)
                                    .Select(static s => CSharpSyntaxTree.ParseText(s));
             var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator)
@@ -90,7 +93,7 @@ namespace Code.Generators.Tests
             var source = Game +
                          State("BootState", "typeof(GameState), typeof(GameContext)") +
                          State("PlayState", "typeof(GameState), typeof(GameContext)") +
-                         "    [StateMachine(typeof(GameContext), typeof(GameState))] public partial class GameStateMachine { }\n}";
+                         Machine;
             var (result, output) = Run(source);
 
             var machine = Generated(result, "Game.GameStateMachine.StateMachine.g.cs");
@@ -148,7 +151,7 @@ namespace Code.Generators.Tests
                          "    public class MenuContext { }\n" +
                          State("BootState", "typeof(GameState), typeof(GameContext)") +
                          State("MenuState", "typeof(GameState), typeof(MenuContext)", "MenuContext") +
-                         "    [StateMachine(typeof(GameContext), typeof(GameState))] public partial class GameStateMachine { }\n}";
+                         Machine;
             var (result, output) = Run(source);
 
             var machine = Generated(result, "Game.GameStateMachine.StateMachine.g.cs");
@@ -162,7 +165,7 @@ namespace Code.Generators.Tests
         {
             var source = Game +
                          "    [State(null, typeof(GameContext))] public partial class UnreadableState { }\n" +
-                         "    [StateMachine(typeof(GameContext), typeof(GameState))] public partial class GameStateMachine { }\n}";
+                         Machine;
             var generated = string.Concat(Run(source).Result.GeneratedTrees.Select(static t => t.ToString()));
 
             Assert.Contains("partial class GameStateMachine", generated);
