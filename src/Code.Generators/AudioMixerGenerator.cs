@@ -42,11 +42,11 @@ namespace Code.Generators
                 return null;
 
             var info = new EnumInfo { FullName = GeneratorHelpers.Fq(symbol) };
-            var members = symbol.GetMembers();
-            info.Members = members.OfType<IFieldSymbol>()
-                                  .Where(f => f.HasConstantValue)
-                                  .Select(f => f.Name)
-                                  .ToArray();
+            info.Members = symbol.GetMembers()
+                                 .OfType<IFieldSymbol>()
+                                 .Where(f => f.HasConstantValue)
+                                 .Select(f => f.Name)
+                                 .ToArray();
             return info;
         }
 

@@ -105,7 +105,7 @@ namespace Code.Generators
             for (int i = 0; i < relevant.Count; i++)
             {
                 entries.Append(string.Format("            var state{0} = new {1}(StateMachineContext);\n", i, relevant[i].FullName));
-                entries.Append(string.Format("            States.Add(state{0}.MyState, state{1});\n", i, i));
+                entries.Append(string.Format("            States.Add(state{0}.MyState, state{0});\n", i));
             }
 
             string body =
