@@ -41,7 +41,7 @@ namespace Code.Generators
             if (GeneratorHelpers.FindAttribute(symbol, AudioMixerEnumAttribute) == null)
                 return null;
 
-            var info = new EnumInfo { FullName = GeneratorHelpers.Fq(symbol) };
+            var info = new EnumInfo { FullName = GeneratorHelpers.FullyQualifiedName(symbol) };
             info.Members = symbol.GetMembers()
                                  .OfType<IFieldSymbol>()
                                  .Where(f => f.HasConstantValue)

@@ -52,7 +52,7 @@ namespace Code.Generators
             return new ConfigInfo
             {
                 Name = symbol.Name,
-                FullName = GeneratorHelpers.Fq(symbol),
+                FullName = GeneratorHelpers.FullyQualifiedName(symbol),
                 Multiple = GeneratorHelpers.BoolArg(attr, 1, "Multiple"),
             };
         }

@@ -20,7 +20,7 @@ namespace Code.Generators
             return null;
         }
 
-        public static string Fq(ITypeSymbol type) => type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+        public static string FullyQualifiedName(ITypeSymbol type) => type.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
 
         public static string GetNamespace(INamedTypeSymbol type)
         {

@@ -50,10 +50,10 @@ namespace Code.Generators
             {
                 Namespace = GeneratorHelpers.GetNamespace(symbol),
                 Name = symbol.Name,
-                FullName = GeneratorHelpers.Fq(symbol),
+                FullName = GeneratorHelpers.FullyQualifiedName(symbol),
                 HintBase = symbol.ToDisplayString(),
-                StateEnum = GeneratorHelpers.Fq(stateEnum),
-                Context = GeneratorHelpers.Fq(context),
+                StateEnum = GeneratorHelpers.FullyQualifiedName(stateEnum),
+                Context = GeneratorHelpers.FullyQualifiedName(context),
                 ManualInherit = GeneratorHelpers.BoolArg(attr, 2, "ManualInherit"),
             };
         }
@@ -76,8 +76,8 @@ namespace Code.Generators
                 Namespace = GeneratorHelpers.GetNamespace(symbol),
                 Name = symbol.Name,
                 HintBase = symbol.ToDisplayString(),
-                StateEnum = GeneratorHelpers.Fq(stateEnum),
-                Context = GeneratorHelpers.Fq(context),
+                StateEnum = GeneratorHelpers.FullyQualifiedName(stateEnum),
+                Context = GeneratorHelpers.FullyQualifiedName(context),
             };
         }
 
